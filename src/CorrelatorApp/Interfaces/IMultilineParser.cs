@@ -1,0 +1,14 @@
+namespace Agent.Plugins.Tail.Parsers;
+
+/// <summary>
+/// Multiline log parser.
+/// </summary>
+public interface IMultilineParser
+{
+    /// <summary>
+    /// Parse log item line.
+    /// </summary>
+    /// <param name="itemLine">Log item line.</param>
+    /// <returns>Parse status.</returns>
+    bool ParseStep(string itemLine);
+}
