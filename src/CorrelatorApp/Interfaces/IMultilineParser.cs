@@ -11,4 +11,14 @@ public interface IMultilineParser
     /// <param name="itemLine">Log item line.</param>
     /// <returns>Parse status.</returns>
     bool ParseStep(string itemLine);
+
+    /// <summary>
+    /// Result log.
+    /// </summary>
+    string? ResultLog { get; }
+
+    /// <summary>
+    /// Reset parser state.
+    /// </summary>
+    void Reset();
 }

@@ -315,6 +315,31 @@ public partial class FileWatcher : IDisposable
     }
 
     /// <summary>
+    /// Сохраняет последнюю позицию, с которой выполняется чтение, файла.
+    /// </summary>
+    /// <param name="position">Позиция.</param>
+    /// <param name="createdAt">Дата создания файла.</param>
+    /// <param name="cancellationToken">Токен отмены.</param>
+    private async Task SaveFileState(long position, DateTime createdAt, CancellationToken cancellationToken)
+    {
+        await using var dbContext = new TailContext(_dbFileName);
+
+        var data = await dbContext.FileReadOffsets.FirstOrDefaultAsync(f => f.Filename == _resolvedFileName, cancellationToken);
+
+        if (data == null)
+        {
+            dbContext.FileReadOffsets.Add(new FileReadOffset { Filename = _resolvedFileName, Position = position, CreatedAt = createdAt });
+        }
+        else
+        {
+            data.Position = position;
+            data.CreatedAt = createdAt;
+        }
+
+        await dbContext.SaveChangesAsync(cancellationToken);
+    }
+
+    /// <summary>
     /// Удаляет запись о последней позции чтения файла.
     /// </summary>
     /// <param name="cancellationToken">Токен отмены.</param>
