@@ -20,4 +20,26 @@ public class JobTests
 
         Assert.Equal(["first\n", "second\n"], records.Select(r => (string)r["data"]!));
     }
+
+    [Fact]
+    public async Task Stack_traces_become_one_record_each_and_the_lines_after_them_their_own()
+    {
+        string[] expected =
+        [
+            "Traceback (most recent call last):\n  File \"a.py\", line 1, in <module>\n    main()\nValueError: bad\n",
+            "after python\n",
+            "java.lang.IllegalStateException: boom\n\tat a.b.C.d(C.java:1)\n",
+            "after java\n",
+            "panic: boom\n\ngoroutine 1 [running]:\nmain.main()\n\t/tmp/main.go:5 +0x1d\n",
+            "exit status 2\n"
+        ];
+        using var folder = new TempFolder();
+        folder.Write("app.log", string.Concat(expected));
+
+        var run = new TailRun(folder.Variables(("multilineParser", new[] { "python", "java", "go" })));
+        var records = await run.WaitFor(expected.Length);
+        await run.Stop();
+
+        Assert.Equal(expected, records.Select(r => (string)r["data"]!));
+    }
 }

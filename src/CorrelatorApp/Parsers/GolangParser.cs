@@ -75,7 +75,7 @@ public partial class GolangParser : BaseMultilineParser, IMultilineParser
     [GeneratedRegex(@"http: panic serving", RegexOptions.Multiline)]
     private static partial Regex HttpPanicPattern();
 
-    [GeneratedRegex(@"^$", RegexOptions.Multiline)]
+    [GeneratedRegex(@"^$")]
     private static partial Regex NewLinePattern();
 
     [GeneratedRegex(@"^\[signal ", RegexOptions.Multiline)]

@@ -78,7 +78,15 @@ namespace Agent.Plugins.Tail.Readers.Implementation
                     continue;
                 }
 
-                if (!currentParser.ParseStep(line) || currentParser.ResultLog != null)
+                var isParsed = currentParser.ParseStep(line);
+
+                //строка не относится к сообщению: возвращаем её в поток для следующего чтения
+                if (!isParsed)
+                {
+                    stream.Seek(-bytesRead, SeekOrigin.Current);
+                }
+
+                if (!isParsed || currentParser.ResultLog != null)
                 {
                     SetResultData(currentParser.ResultLog, _encoding);
 
