@@ -50,27 +50,36 @@ internal sealed class TailRun
     }
 
     /// <summary>
-    /// Polls until at least <paramref name="count"/> records are written or ten seconds pass.
+    /// Polls until at least <paramref name="count"/> records are written or the deadline passes.
     /// </summary>
     /// <param name="count">The count of records awaited.</param>
     public async Task<List<JsonObject>> WaitFor(int count)
     {
-        var deadline = DateTime.UtcNow.AddSeconds(10);
-
-        while (Records().Count < count && DateTime.UtcNow < deadline)
-        {
-            await Task.Delay(20);
-        }
-
+        await Eventually(() => Records().Count >= count);
         return Records();
     }
 
     /// <summary>
-    /// Cancels the task and waits for it to end.
+    /// Cancels the task and asserts that it ends.
     /// </summary>
     public async Task Stop()
     {
         await _cancellation.CancelAsync();
-        await Task.ContinueWith(_ => { });
+        await Eventually(() => Task.IsCompleted);
+        Assert.True(Task.IsCompleted, "The task did not end when cancelled.");
+    }
+
+    /// <summary>
+    /// Polls until <paramref name="condition"/> holds or ten seconds pass.
+    /// </summary>
+    /// <param name="condition">The condition awaited.</param>
+    public static async Task Eventually(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+
+        while (!condition() && DateTime.UtcNow < deadline)
+        {
+            await Task.Delay(20);
+        }
     }
 }

@@ -11,6 +11,11 @@ internal sealed class TempFolder : IDisposable
     public string Path { get; } = Directory.CreateTempSubdirectory("tail-").FullName;
 
     /// <summary>
+    /// The task's database.
+    /// </summary>
+    public string Database => System.IO.Path.Combine(Path, "tail.db");
+
+    /// <summary>
     /// Writes a file of the folder and returns its path.
     /// </summary>
     /// <param name="name">The file's name.</param>
@@ -32,7 +37,7 @@ internal sealed class TempFolder : IDisposable
         {
             ["streamKey"] = "logs",
             ["paths"] = new[] { System.IO.Path.Combine(Path, "*.log") },
-            ["database"] = System.IO.Path.Combine(Path, "tail.db")
+            ["database"] = Database
         };
 
         foreach (var (key, value) in more)
