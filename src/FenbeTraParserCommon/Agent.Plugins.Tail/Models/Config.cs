@@ -30,7 +30,7 @@ internal class Config
 
     public Dictionary<string, object> CustomFields { get; set; } = new Dictionary<string, object>();
     public int Refresh { get; set; }
-    public string FilePathKey { get; set; }
+    public string? FilePathKey { get; set; }
     
     public string Encoding { get; set; } = "UTF-8";
 }
