@@ -17,8 +17,11 @@ public class JobTests
         using var folder = new TempFolder();
         folder.Write("app.log", "first\n\nsecond\n");
 
-        var run = new TailRun(folder.Variables());
+        var workingFolder = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = folder.Path; // a glob with no folder is matched in the working folder
+        var run = new TailRun(folder.Variables(("paths", new[] { "*.log" })));
         var records = await run.WaitFor(2);
+        Environment.CurrentDirectory = workingFolder;
         await run.Stop();
 
         Assert.Equal(["first\n", "second\n"], records.Select(r => (string)r["data"]!));
@@ -50,17 +53,21 @@ public class JobTests
     public async Task Records_are_shaped_by_format_file_path_key_and_custom_fields()
     {
         using var folder = new TempFolder();
-        var path = folder.Write("app.log", "{\"host\":\"web\"}\nplain\n");
+        var path = folder.Write("app.log", "{\"host\":\"web\"}\nplain\n[1]\n");
 
         var run = new TailRun(folder.Variables(
             ("format", "json"),
             ("filePathKey", "file"),
             ("customFields", new Dictionary<string, object> { ["host"] = "custom", ["env"] = "test" })));
-        var records = await run.WaitFor(2);
+        var records = await run.WaitFor(3);
         await run.Stop();
 
         Assert.Equal(
-            [$$"""{"host":"web","file":"{{path}}","env":"test"}""", $$"""{"data":"plain\n","file":"{{path}}","host":"custom","env":"test"}"""],
+            [
+                $$"""{"host":"web","file":"{{path}}","env":"test"}""",
+                $$"""{"data":"plain\n","file":"{{path}}","host":"custom","env":"test"}""",
+                $$"""{"data":"[1]\n","file":"{{path}}","host":"custom","env":"test"}"""
+            ],
             records.Select(r => r.ToJsonString()));
     }
 
@@ -84,6 +91,15 @@ public class JobTests
         Assert.Empty(fromTail.Records());
         Assert.Equal(["new\n"], next.Records().Select(r => (string)r["data"]!));
         Assert.Null(Position(folder.Database, path));
+
+        var lostFolder = Directory.CreateTempSubdirectory("tail-").FullName;
+        var lostDatabase = Path.Combine(lostFolder, "tail.db");
+        Assert.Null(Position(lostDatabase, folder.Write("app.log", "again\n")));
+        var last = new TailRun(folder.Variables(("database", lostDatabase)));
+        await TailRun.Eventually(() => Position(lostDatabase, path) == 6);
+        Directory.Delete(lostFolder, recursive: true);
+        File.Delete(path);
+        await Ended(last); // the row cannot be removed, and the watch ends all the same
     }
 
     [Fact]

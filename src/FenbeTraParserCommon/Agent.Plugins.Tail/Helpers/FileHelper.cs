@@ -38,6 +38,7 @@ internal static class FileHelper
             // a wildcard exists in the path
             int sep = globPattern.LastIndexOf(Path.DirectorySeparatorChar, wildCardIndex);
             dynamicFolder = sep >= 0 ? globPattern.Substring(0, sep) : Directory.GetCurrentDirectory();
+            fileFilter = globPattern[(sep + 1)..];
         }
         else
         {
@@ -49,8 +50,6 @@ internal static class FileHelper
         {
             return new List<string>();
         }
-
-        fileFilter = globPattern[dynamicFolder.Length..].TrimStart(Path.DirectorySeparatorChar);
 
         var matcher = new Matcher();
         matcher.AddIncludePatterns(new[] { fileFilter });

@@ -12,7 +12,7 @@ public static class JsonHelper
             jsonObject = JsonNode.Parse(json)?.AsObject();
             return true;
         }
-        catch (JsonException)
+        catch (Exception e) when (e is JsonException or InvalidOperationException)
         {
             jsonObject = null;
             return false;

@@ -345,9 +345,16 @@ public partial class FileWatcher : IDisposable
     /// <param name="cancellationToken">Токен отмены.</param>
     private async Task DeleteFileRecord(CancellationToken cancellationToken = default)
     {
-        await using var dbContext = new TailContext(_dbFileName);
+        try
+        {
+            await using var dbContext = new TailContext(_dbFileName);
 
-        await dbContext.FileReadOffsets.Where(r => r.Filename == _resolvedFileName).ExecuteDeleteAsync(cancellationToken);
+            await dbContext.FileReadOffsets.Where(r => r.Filename == _resolvedFileName).ExecuteDeleteAsync(cancellationToken);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError("Position of file '{File}' was not deleted. Error: {Error}", _resolvedFileName, ex.Message);
+        }
     }
 
     /// <summary>
