@@ -10,7 +10,7 @@ namespace Agent.Plugins.Tail.Readers.Implementation
     /// </summary>
     public class MultilineReader : IFileContentReader
     {
-        private readonly IEnumerable<IMultilineParser> _mulitlineParsers;
+        private readonly IEnumerable<IMultilineParser> _multilineParsers;
 
         private readonly StreamLineReader _reader;
 
@@ -31,7 +31,7 @@ namespace Agent.Plugins.Tail.Readers.Implementation
         /// <param name="bufferSize">Мвксимальный размер одного сообщения.</param>
         public MultilineReader(IEnumerable<IMultilineParser> multilineParsers, int bufferSize)
         {
-            _mulitlineParsers = multilineParsers;
+            _multilineParsers = multilineParsers;
 
             _reader = new StreamLineReader(BlockSize);
 
@@ -112,7 +112,7 @@ namespace Agent.Plugins.Tail.Readers.Implementation
         /// <param name="line">Строка.</param>
         private IMultilineParser? FindParser(string line)
         {
-            foreach (var parser in _mulitlineParsers)
+            foreach (var parser in _multilineParsers)
             {
                 parser.Reset();
 
@@ -129,15 +129,15 @@ namespace Agent.Plugins.Tail.Readers.Implementation
         /// Записывает в буфер результат работы текущего парсера.
         /// </summary>
         /// <param name="resultMessage">Собранное сообщение.</param>
-        /// <param name="enconding">Кодировка.</param>
-        private void SetResultData(string? resultMessage, Encoding enconding)
+        /// <param name="encoding">Кодировка.</param>
+        private void SetResultData(string? resultMessage, Encoding encoding)
         {
             if (resultMessage == null)
             {
                 return;
             }
 
-            Data = enconding.GetBytes(resultMessage);
+            Data = encoding.GetBytes(resultMessage);
 
             BytesRead = Data.Length;
         }

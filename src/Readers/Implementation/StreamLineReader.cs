@@ -16,14 +16,14 @@ public class StreamLineReader
         _blockSize = blockSize;
     }
 
-    public async Task<(int, bool)> ReadLineAsync(Stream stream, byte[] buffer, CancellationToken cancellationToken)
+    public async Task<(int count, bool endOfLine)> ReadLineAsync(Stream stream, byte[] buffer, CancellationToken cancellationToken)
     {
         int readBytes = 0;
-        (int, bool) result = (0, false);
+        (int count, bool endOfLine) result = (0, false);
         byte[] block = new byte[_blockSize];
 
         int freeSize;
-        while ((freeSize = buffer.Length - result.Item1) > 0
+        while ((freeSize = buffer.Length - result.count) > 0
                && (readBytes = await stream.ReadAsync(block, cancellationToken)) > 0)
         {
             foreach (byte[] separator in _majorSeparators)
@@ -32,11 +32,11 @@ public class StreamLineReader
                 int sep1 = sep1Pos >= 0 ? sep1Pos + separator.Length : readBytes;
                 sep1 = Math.Min(sep1, freeSize);
 
-                int bytesRead = AddData(buffer, result.Item1, block, blockStart: 0, blockEnd: sep1);
+                int bytesRead = AddData(buffer, result.count, block, blockStart: 0, blockEnd: sep1);
                 if (bytesRead <= 0) break;
 
-                int srcStrLen = result.Item1;
-                result.Item1 += bytesRead;
+                int srcStrLen = result.count;
+                result.count += bytesRead;
 
                 if (readBytes != bytesRead)
                 {
@@ -48,7 +48,7 @@ public class StreamLineReader
                     int sep = IndexOf(buffer, separator, start: Math.Max(srcStrLen - separator.Length, 0), end: srcStrLen + separator.Length);
                     if (sep >= 0)
                     {
-                        int seek = sep + separator.Length - result.Item1;
+                        int seek = sep + separator.Length - result.count;
                         stream.Seek(seek, SeekOrigin.Current);
 
                         return (sep + separator.Length, true);
@@ -57,17 +57,17 @@ public class StreamLineReader
 
                 if (sep1Pos >= 0)
                 {
-                    result.Item2 = true;
+                    result.endOfLine = true;
                     break;
                 }
             }
 
             foreach (byte[] separator in _secondarySeparators)
             {
-                int sep = IndexOf(buffer, separator, end: result.Item1);
+                int sep = IndexOf(buffer, separator, end: result.count);
                 if (sep >= 0)
                 {
-                    int seek = sep + separator.Length - result.Item1;
+                    int seek = sep + separator.Length - result.count;
                     stream.Seek(seek, SeekOrigin.Current);
 
                     return (sep + separator.Length, true);
