@@ -254,9 +254,9 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
     {
         IMultilineParser instance = parserName switch
         {
-            "python" => new PythonParser(),
-            "java" => new JavaParser(),
-            "go" => new GolangParser(),
+            Constants.BuiltInMultilineParsers.Python => new PythonParser(),
+            Constants.BuiltInMultilineParsers.Java => new JavaParser(),
+            Constants.BuiltInMultilineParsers.Golang => new GolangParser(),
             _ => throw new InvalidOperationException("Unsupported parser: '" + parserName + "'.")
         };
 
@@ -270,11 +270,11 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
     {
         var execPath = Environment.CurrentDirectory;
 
-        var dbDir = Path.Combine(execPath, "DB");
+        var dbDir = Path.Combine(execPath, Constants.DefaultDbDir);
 
         Directory.CreateDirectory(dbDir);
 
-        return Path.Combine(dbDir, "Tail.db");
+        return Path.Combine(dbDir, Constants.DefaultDbFileName);
     }
 
     /// <summary>

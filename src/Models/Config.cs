@@ -1,3 +1,5 @@
+using Agent.Plugins.Tail.Configuration;
+
 namespace Agent.Plugins.Tail.Models;
 
 internal class Config
@@ -16,7 +18,7 @@ internal class Config
 
     public string StreamKey { get; set; } = string.Empty;
 
-    public string Format { get; set; } = "none";
+    public string Format { get; set; } = Constants.BufferFormats.None;
 
     public string[] MultilineParser { get; set; } = Array.Empty<string>();
 
@@ -32,5 +34,5 @@ internal class Config
     public int Refresh { get; set; }
     public string? FilePathKey { get; set; }
     
-    public string Encoding { get; set; } = "UTF-8";
+    public string Encoding { get; set; } = Constants.Encodings.Utf8;
 }

@@ -14,7 +14,7 @@ public partial class PythonParser : BaseMultilineParser, IMultilineParser
     [
         new()
         {
-            StateName = "start_state",
+            StateName = ParseRule.StartStateName,
             MatchRegex = TracebackPattern(),
             NextState = "python"
         },
@@ -34,7 +34,7 @@ public partial class PythonParser : BaseMultilineParser, IMultilineParser
         {
             StateName = "python",
             MatchRegex = MessagePattern(),
-            NextState = "start_state"
+            NextState = ParseRule.StartStateName
         }
     ];
 

@@ -363,7 +363,7 @@ public partial class FileWatcher : IDisposable
     /// <param name="log">Сообщение.</param>
     private JsonObject GetRecord(string log)
     {
-        if (_bufferInput.Settings.Format == "json")
+        if (_bufferInput.Settings.Format == Constants.BufferFormats.Json)
         {
             if (JsonHelper.TryParseObject(log, out JsonObject? record))
             {

@@ -11,13 +11,13 @@ public partial class GolangParser : BaseMultilineParser, IMultilineParser
     [
         new()
         {
-            StateName = "start_state",
+            StateName = ParseRule.StartStateName,
             MatchRegex = PanicPattern(),
             NextState = "go_after_panic"
         },
         new()
         {
-            StateName = "start_state",
+            StateName = ParseRule.StartStateName,
             MatchRegex = HttpPanicPattern(),
             NextState = "go_goroutine"
         },

@@ -11,7 +11,7 @@ public partial class JavaParser : BaseMultilineParser, IMultilineParser
     [
         new()
         {
-            StateName = "start_state",
+            StateName = ParseRule.StartStateName,
             MatchRegex = JavaStartException(),
             NextState = "java_after_exception"
         },
