@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Agent.Plugins.Tail;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 

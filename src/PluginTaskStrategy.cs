@@ -252,15 +252,13 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
     /// <param name="parserName">Наименование парсера.</param>
     private static IMultilineParser GetParserByName(string parserName)
     {
-        IMultilineParser instance = parserName switch
+        return parserName switch
         {
             Constants.BuiltInMultilineParsers.Python => new PythonParser(),
             Constants.BuiltInMultilineParsers.Java => new JavaParser(),
             Constants.BuiltInMultilineParsers.Golang => new GolangParser(),
             _ => throw new InvalidOperationException("Unsupported parser: '" + parserName + "'.")
         };
-
-        return instance;
     }
 
     /// <summary>
@@ -268,9 +266,7 @@ public class PluginTaskStrategy : IPluginTaskCallbackStrategy
     /// </summary>
     private static string GetDefaultDbFullFileName()
     {
-        var execPath = Environment.CurrentDirectory;
-
-        var dbDir = Path.Combine(execPath, Constants.DefaultDbDir);
+        var dbDir = Path.Combine(Environment.CurrentDirectory, Constants.DefaultDbDir);
 
         Directory.CreateDirectory(dbDir);
 

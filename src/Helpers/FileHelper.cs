@@ -6,11 +6,7 @@ internal static class FileHelper
 {
     public static List<string> GetFiles(IEnumerable<string> globPatterns)
     {
-        List<string> foundFiles = new List<string>();
-
-        foundFiles.AddRange(globPatterns.SelectMany(GetFiles).Distinct());
-
-        return foundFiles;
+        return globPatterns.SelectMany(GetFiles).Distinct().ToList();
     }
 
     /// <summary>
@@ -54,11 +50,7 @@ internal static class FileHelper
         var matcher = new Matcher();
         matcher.AddIncludePatterns(new[] { fileFilter });
 
-        var foundFiles = new List<string>();
-        var includePatternResults = matcher.GetResultsInFullPath(dynamicFolder);
-        foundFiles.AddRange(includePatternResults);
-
-        return foundFiles;
+        return matcher.GetResultsInFullPath(dynamicFolder).ToList();
     }
 
     public static List<string> GetFiles(string globPattern, out string? errorMessage)

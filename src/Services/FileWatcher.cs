@@ -371,8 +371,6 @@ public partial class FileWatcher : IDisposable
             }
         }
 
-        JsonObject json = new() { { JsonDataProperty, log } };
-
-        return json;
+        return new JsonObject { { JsonDataProperty, log } };
     }
 }

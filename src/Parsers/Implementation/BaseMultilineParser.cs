@@ -1,5 +1,4 @@
 using System.Text;
-using Agent.Plugins.Tail.Parsers.Implementation;
 
 // ReSharper disable NullableWarningSuppressionIsUsed
 // ReSharper disable NotNullMemberIsNotInitialized

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
-using Agent.Plugins.Tail.Parsers.Implementation;
 
 namespace Agent.Plugins.Tail.Parsers.Implementation;
 
