@@ -4,7 +4,7 @@ namespace Agent.Plugins.Tail.Readers.Implementation;
 
 public class StreamLineReader
 {
-    private static readonly IEnumerable<byte[]> _separators = [Encoding.UTF8.GetBytes("\r\n"), Encoding.UTF8.GetBytes("\n")];
+    private static readonly IEnumerable<byte[]> _separators = [Encoding.UTF8.GetBytes(NewLineWindows), Encoding.UTF8.GetBytes(NewLinePosix)];
     private static readonly IEnumerable<byte[]> _majorSeparators = _separators.Where(s => s.Length >= _separators.Max(e => e.Length)).ToArray();
     private static readonly IEnumerable<byte[]> _secondarySeparators = _separators.Where(s => s.Length < _separators.Max(e => e.Length)).OrderBy(s => s.Length).ToArray();
     private readonly int _blockSize;
